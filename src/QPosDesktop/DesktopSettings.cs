@@ -23,6 +23,10 @@ public sealed class DesktopSettings
     public string DeviceName { get; set; } = "";
     public string DeviceId { get; set; } = "";
     public string UpdateFeedUrl { get; set; } = DefaultUpdateFeedUrl;
+    /// <summary>
+    /// Points the device calls at another API; empty keeps the rule in GetApiUri.
+    /// </summary>
+    public string ApiUrl { get; set; } = "";
 
     /// <summary>
     /// The session token is never written to disk, so every start needs a fresh session from the
@@ -79,7 +83,10 @@ public sealed class DesktopSettings
         // previous settings intact.
         var tempPath = ConfigPath + ".tmp";
         File.WriteAllText(tempPath, JsonSerializer.Serialize(this, options));
-        File.Move(tempPath, ConfigPath, true);
+        if (File.Exists(ConfigPath))
+            File.Replace(tempPath, ConfigPath, null);
+        else
+            File.Move(tempPath, ConfigPath);
     }
 
     private static DesktopSettings? TryLoad(string path)
@@ -164,12 +171,15 @@ public sealed class DesktopSettings
     {
         // Everything left of the last two host labels: "a.b.example.com" gives "a.b", and a host
         // with two labels or fewer gives "zenmerex".
-        var parts = GetWebAppUri().Host.Split('.', StringSplitOptions.RemoveEmptyEntries);
+        var parts = GetWebAppUri().Host.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
         return parts.Length <= 2 ? "zenmerex" : string.Join(".", parts.Take(parts.Length - 2));
     }
 
     public Uri GetApiUri()
     {
+        if (!string.IsNullOrWhiteSpace(ApiUrl))
+            return new Uri(ApiUrl.Trim());
+
         // Only the exact host "localhost" selects the local API; any other host uses the fixed
         // remote API.
         return string.Equals(GetWebAppUri().Host, "localhost", StringComparison.OrdinalIgnoreCase)

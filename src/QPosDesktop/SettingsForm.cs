@@ -49,6 +49,7 @@ public sealed class SettingsForm : Form
             UpdateFeedUrl = string.IsNullOrWhiteSpace(settings.UpdateFeedUrl)
                 ? "https://central-api.pos-one.example/storage/desktop-updates"
                 : settings.UpdateFeedUrl,
+            ApiUrl = settings.ApiUrl,
             AuthToken = settings.AuthToken,
             AuthName = settings.AuthName,
             AuthRole = settings.AuthRole,

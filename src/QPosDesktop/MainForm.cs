@@ -48,7 +48,7 @@ public sealed class MainForm : Form
     /// </summary>
     private async void MainForm_Load(object? sender, EventArgs e)
     {
-        Log($"QPos Desktop {DisplayVersion} starting. Process ID: {Environment.ProcessId}.");
+        Log($"QPos Desktop {DisplayVersion} starting. Process ID: {System.Diagnostics.Process.GetCurrentProcess().Id}.");
         StartPrintServer(showError: true);
         _printServerWatchdog.Start();
         StartUpdateCheck();
@@ -164,6 +164,21 @@ public sealed class MainForm : Form
         StartUpdateCheck();
         if (IsReadyForKiosk())
             await NavigateAsync();
+    }
+
+    /// <summary>
+    /// Ctrl+Shift+S opens the settings while the kiosk runs; handled here so it also works while
+    /// the web view has focus.
+    /// </summary>
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        if (keyData == (Keys.Control | Keys.Shift | Keys.S))
+        {
+            _ = OpenSettingsAsync();
+            return true;
+        }
+
+        return base.ProcessCmdKey(ref msg, keyData);
     }
 
     private bool IsReadyForKiosk()

@@ -29,7 +29,7 @@ public sealed class DesktopDeviceService
             activation_code = activationCode,
             device_name = deviceName,
         }, cancellationToken);
-        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
         {
@@ -71,7 +71,7 @@ public sealed class DesktopDeviceService
         {
             device_token = deviceToken,
         }, cancellationToken);
-        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
         {
@@ -142,7 +142,7 @@ public sealed class DesktopDeviceService
             return;
         }
 
-        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        var body = await response.Content.ReadAsStringAsync();
         throw new InvalidOperationException($"Desktop API token validation failed ({(int)response.StatusCode}): {ReadErrorMessage(body)}");
     }
 
