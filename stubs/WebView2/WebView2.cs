@@ -9,9 +9,9 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms;
 
-public class WebView2 : Control
+public class WebView2 : Panel
 {
-    private readonly TextBox _page = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both };
+    private readonly TextBox _page = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
     private Uri? _source;
 
     public WebView2()
