@@ -15,7 +15,7 @@ fi
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 start() { setsid nohup "$@" </dev/null >>/tmp/qpos-stubs.log 2>&1 & }
 
-[ -n "${DISPLAY:-}" ] || [ -e /tmp/.X11-unix/X99 ] || start Xvfb :99 -screen 0 1600x1000x24
+[ -n "${DISPLAY:-}" ] || pgrep -f "Xvfb :99" >/dev/null || start Xvfb :99 -screen 0 1600x1000x24
 lpstat -r 2>/dev/null | grep -q "is running" || start cupsd -f
 listening 9100 || start python3 printer.py
 listening 8000 || start python3 api.py
