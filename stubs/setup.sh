@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts what QPos Desktop and its tests need on this machine, in place of the hosts that can't run
-# here: the Debian packages it builds and runs with, Xvfb on :99 when there is no display, CUPS with two raw queues (Receipt, the default,
-# and Kitchen) whose printers are printer.py, and the API stand-in api.py. Running it again does no harm.
+# here: the Debian packages it builds and runs with, Xvfb on :99 when there is no display, CUPS with
+# two raw queues (Receipt, the default, and Kitchen) whose printers are printer.py, and the API
+# stand-in api.py. Running it again does no harm.
 set -euo pipefail
 cd "$(dirname "$0")"
 

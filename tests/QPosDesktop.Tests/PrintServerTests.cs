@@ -13,31 +13,25 @@ public class PrintServerTests
 {
     private const string PrinterFolder = "/tmp/qpos-printers";
     private static readonly HttpClient Client = new();
+    private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 
-    private static async Task<(HttpStatusCode Status, string Body)> PostAsync(PrintServer server, DesktopSettings settings, string json)
+    private static async Task<(HttpStatusCode Status, string Body)> PostAsync(DesktopSettings settings, string json)
     {
         using var response = await Client.PostAsync($"http://localhost:{settings.PrintPort}/print", new StringContent(json, Encoding.UTF8, "application/json"));
         return (response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
-    private static byte[] Printed(string printer)
+    /// <summary>What a printer received, one byte a character.</summary>
+    private static string Printed(string printer)
     {
         var path = Path.Combine(PrinterFolder, printer == "Kitchen" ? "printer-9101.bin" : "printer-9100.bin");
-        return File.Exists(path) ? File.ReadAllBytes(path) : Array.Empty<byte>();
+        return File.Exists(path) ? Latin1.GetString(File.ReadAllBytes(path)) : "";
     }
 
-    private static bool Contains(byte[] haystack, byte[] needle)
-    {
-        for (var start = 0; start + needle.Length <= haystack.Length; start++)
-            if (haystack.Skip(start).Take(needle.Length).SequenceEqual(needle))
-                return true;
-        return false;
-    }
-
-    private static void WaitForPrint(string printer, byte[] expected)
+    private static void WaitForPrint(string printer, string expected)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!Contains(Printed(printer), expected))
+        while (!Printed(printer).Contains(expected))
         {
             Assert.True(DateTime.UtcNow < deadline, $"The job did not reach {printer}.");
             Thread.Sleep(100);
@@ -75,10 +69,10 @@ public class PrintServerTests
         using var _ = server;
         var marker = Guid.NewGuid().ToString("N");
 
-        var answer = await PostAsync(server, settings, $"{{\"printer\": \"Kitchen\", \"text\": \"{marker} Total 5,00 €\"}}");
+        var answer = await PostAsync(settings, $"{{\"printer\": \"Kitchen\", \"text\": \"{marker} Total 5,00 €\"}}");
 
         Assert.Equal((HttpStatusCode.OK, "{\"success\":true}"), answer);
-        WaitForPrint("Kitchen", Encoding.ASCII.GetBytes(marker + " Total 5,00 ").Concat(new byte[] { 0xD5 }).ToArray());
+        WaitForPrint("Kitchen", marker + " Total 5,00 \u00D5");
         Assert.Contains(log, line => line.Contains("Kitchen"));
     }
 
@@ -89,11 +83,11 @@ public class PrintServerTests
         using var _ = server;
         var marker = Guid.NewGuid().ToString("N");
 
-        var answer = await PostAsync(server, settings, $"{{\"printer\": \"Receipt\", \"text\": \"{marker}\"}}");
+        var answer = await PostAsync(settings, $"{{\"printer\": \"Receipt\", \"text\": \"{marker}\"}}");
 
         Assert.Equal(HttpStatusCode.OK, answer.Status);
-        WaitForPrint("Kitchen", Encoding.ASCII.GetBytes(marker));
-        Assert.False(Contains(Printed("Receipt"), Encoding.ASCII.GetBytes(marker)));
+        WaitForPrint("Kitchen", marker);
+        Assert.DoesNotContain(marker, Printed("Receipt"));
     }
 
     [Fact]
@@ -103,9 +97,9 @@ public class PrintServerTests
         using var _ = server;
         var marker = Guid.NewGuid().ToString("N");
 
-        Assert.Equal((HttpStatusCode.BadRequest, "{\"message\":\"No printer is named.\"}"), await PostAsync(server, settings, $"{{\"text\": \"{marker}\"}}"));
-        Assert.Equal((HttpStatusCode.BadRequest, "{\"message\":\"There is no text to print.\"}"), await PostAsync(server, settings, "{\"printer\": \"Kitchen\"}"));
-        var unknown = await PostAsync(server, settings, $"{{\"printer\": \"Nowhere\", \"text\": \"{marker}\"}}");
+        Assert.Equal((HttpStatusCode.BadRequest, "{\"message\":\"No printer is named.\"}"), await PostAsync(settings, $"{{\"text\": \"{marker}\"}}"));
+        Assert.Equal((HttpStatusCode.BadRequest, "{\"message\":\"There is no text to print.\"}"), await PostAsync(settings, "{\"printer\": \"Kitchen\"}"));
+        var unknown = await PostAsync(settings, $"{{\"printer\": \"Nowhere\", \"text\": \"{marker}\"}}");
         Assert.Equal(HttpStatusCode.InternalServerError, unknown.Status);
         Assert.Contains("Nowhere", unknown.Body);
 
@@ -113,9 +107,9 @@ public class PrintServerTests
         var after = Guid.NewGuid().ToString("N");
         foreach (var printer in new[] { "Receipt", "Kitchen" })
         {
-            await PostAsync(server, settings, $"{{\"printer\": \"{printer}\", \"text\": \"{after}\"}}");
-            WaitForPrint(printer, Encoding.ASCII.GetBytes(after));
-            Assert.False(Contains(Printed(printer), Encoding.ASCII.GetBytes(marker)));
+            await PostAsync(settings, $"{{\"printer\": \"{printer}\", \"text\": \"{after}\"}}");
+            WaitForPrint(printer, after);
+            Assert.DoesNotContain(marker, Printed(printer));
         }
     }
 
