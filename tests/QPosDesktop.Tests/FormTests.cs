@@ -23,13 +23,10 @@ public class FormTests
         var log = Path.Combine(dataHome, "QPos", "Desktop", "logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
         try
         {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!(File.Exists(log) && File.ReadAllText(log).Contains("Update check skipped because the app is not Velopack-installed.")))
-            {
-                Assert.True(DateTime.UtcNow < deadline && !program.HasExited, "The program did not log its start.");
-                Thread.Sleep(200);
-            }
+            const string skipped = "Update check skipped because the app is not Velopack-installed.";
+            Ui.WaitFor(() => program.HasExited || (File.Exists(log) && File.ReadAllText(log).Contains(skipped)), 60);
 
+            Assert.Contains(skipped, File.ReadAllText(log));
             Assert.Contains("QPos Desktop 0.1.18 starting.", File.ReadAllText(log));
             // With nothing configured, it waits in the required settings dialog.
             Assert.False(program.HasExited);

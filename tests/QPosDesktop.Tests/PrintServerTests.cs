@@ -28,15 +28,7 @@ public class PrintServerTests
         return File.Exists(path) ? Latin1.GetString(File.ReadAllBytes(path)) : "";
     }
 
-    private static void WaitForPrint(string printer, string expected)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!Printed(printer).Contains(expected))
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"The job did not reach {printer}.");
-            Thread.Sleep(100);
-        }
-    }
+    private static void WaitForPrint(string printer, string expected) => Ui.WaitFor(() => Printed(printer).Contains(expected), 30);
 
     private static (DesktopSettings Settings, PrintServer Server, List<string> Log) Start(PrintRoutingMode mode, string defaultPrinter = "")
     {
