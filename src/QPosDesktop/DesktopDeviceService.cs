@@ -66,6 +66,9 @@ public sealed class DesktopDeviceService
             return false;
         }
 
+        // Cleared before the call, so an unreachable server or an answer without the session data
+        // also leaves no stale session behind; a good answer sets every field again.
+        _settings.ClearAuthSession();
         using var client = CreateClient();
         using var response = await client.PostAsJsonAsync("desktop/session", new
         {

@@ -61,7 +61,9 @@ public sealed class DesktopSettings
         foreach (var legacyPath in LegacyConfigPaths())
         {
             var legacy = TryLoad(legacyPath);
-            if (legacy is null)
+            // Another program's settings.json holds none of these settings and reads as the
+            // defaults, so it is passed over.
+            if (legacy is null || JsonSerializer.Serialize(legacy) == JsonSerializer.Serialize(new DesktopSettings()))
                 continue;
 
             // A failed migration save still returns the loaded settings, so the next start

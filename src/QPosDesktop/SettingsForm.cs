@@ -270,20 +270,21 @@ public sealed class SettingsForm : Form
         // constructor.
         Settings.UpdateFeedUrl = "https://central-api.pos-one.example/storage/desktop-updates";
 
-        // Clearing runs before the activation check, so ticking the box with kiosk mode required
-        // means the user must also enter a new code.
-        if (ClearSavedSession)
-        {
-            Settings.ClearDeviceActivation();
-        }
-
         // A new code is not stored here. Callers read it from ActivationCode after the dialog
-        // closes with OK.
-        if (_requireActivation && !Settings.HasDeviceToken() && string.IsNullOrWhiteSpace(ActivationCode))
+        // closes with OK. Ticking the box with kiosk mode required means the user must also enter
+        // a new code.
+        if (_requireActivation && (ClearSavedSession || !Settings.HasDeviceToken()) && string.IsNullOrWhiteSpace(ActivationCode))
         {
             MessageBox.Show("Activation code is required before kiosk mode can start.", "QPos Desktop Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             _activationCodeBox.Focus();
             return false;
+        }
+
+        // Clearing runs only after the check passes, so a refused save leaves the activation in
+        // place for the next try.
+        if (ClearSavedSession)
+        {
+            Settings.ClearDeviceActivation();
         }
 
         return true;

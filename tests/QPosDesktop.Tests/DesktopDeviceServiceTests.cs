@@ -69,6 +69,20 @@ public class DesktopDeviceServiceTests
     }
 
     [Fact]
+    public async Task ASessionAnswerWithoutAUserClearsTheSession()
+    {
+        using var api = new FakeApi();
+        api.Answers["desktop/session"] = (200, "{\"data\": {\"token\": \"session-2\"}}");
+        var settings = SettingsFor(api);
+        settings.SetDeviceToken("device-token-1");
+        settings.AuthToken = "stale";
+
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => new DesktopDeviceService(settings).RefreshSessionAsync());
+
+        Assert.False(settings.HasAuthSession());
+    }
+
+    [Fact]
     public async Task AnErrorBodyThatIsNotJsonIsTheMessage()
     {
         using var api = new FakeApi();

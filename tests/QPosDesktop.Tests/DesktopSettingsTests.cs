@@ -27,10 +27,14 @@ public class DesktopSettingsTests
     }
 
     [Fact]
-    public void SettingsBesideTheAppAreAdoptedWhenTheUserFileIsMissingOrCorrupt()
+    public void SettingsBesideTheAppAreAdoptedWhenTheUserFileIsMissingOrCorruptButNotAnotherProgramsFile()
     {
         var legacy = Path.Combine(DesktopSettings.AppDirectory, "settings.json");
         File.WriteAllText(legacy, "{\"ApiUrl\": \"http://localhost:8000/\"}");
+        var otherProgram = Path.Combine(Path.GetDirectoryName(DesktopSettings.AppDirectory)!, "OtherProgram");
+        Directory.CreateDirectory(otherProgram);
+        File.WriteAllText(Path.Combine(otherProgram, "settings.json"), "{\"theme\": \"dark\"}");
+        File.SetLastWriteTimeUtc(Path.Combine(otherProgram, "settings.json"), DateTime.UtcNow.AddHours(1));
         try
         {
             File.Delete(DesktopSettings.ConfigPath);
@@ -43,6 +47,7 @@ public class DesktopSettingsTests
         finally
         {
             File.Delete(legacy);
+            Directory.Delete(otherProgram, true);
         }
     }
 
