@@ -39,10 +39,10 @@ public sealed class SettingsForm : Form
         Settings = new DesktopSettings
         {
             WebAppUrl = settings.WebAppUrl,
-            PrintPort = 8010,
+            PrintPort = DesktopSettings.FixedPrintPort,
             PrintMode = settings.PrintMode,
             DefaultPrinterName = settings.DefaultPrinterName,
-            TextEncoding = "CP00858",
+            TextEncoding = DesktopSettings.DefaultTextEncoding,
             DeviceTokenProtected = settings.DeviceTokenProtected,
             DeviceName = settings.DeviceName,
             DeviceId = settings.DeviceId,
@@ -261,10 +261,10 @@ public sealed class SettingsForm : Form
         }
 
         Settings.WebAppUrl = webAppUrl;
-        Settings.PrintPort = 8010;
+        Settings.PrintPort = DesktopSettings.FixedPrintPort;
         Settings.PrintMode = SelectedPrintMode();
         Settings.DefaultPrinterName = _printerBox.SelectedItem?.ToString() ?? "";
-        Settings.TextEncoding = "CP00858";
+        Settings.TextEncoding = DesktopSettings.DefaultTextEncoding;
         Settings.DeviceName = _deviceNameBox.Text.Trim();
         // Overwrites any stored update feed URL on every save, not only when it is empty as in the
         // constructor.
