@@ -21,14 +21,14 @@ public sealed class SettingsForm : Form
     private readonly ComboBox _printerBox;
     private readonly TextBox _activationCodeBox;
     private readonly TextBox _deviceNameBox;
-    private readonly CheckBox _clearSessionBox;
+    private readonly CheckBox _clearActivationBox;
     private readonly bool _requireActivation;
 
     public DesktopSettings Settings { get; private set; }
     public string ActivationCode => _activationCodeBox.Text.Trim();
     public string DeviceName => _deviceNameBox.Text.Trim();
     public bool HasActivationInput => !string.IsNullOrWhiteSpace(ActivationCode);
-    public bool ClearSavedSession => _clearSessionBox.Checked;
+    public bool ClearDeviceActivation => _clearActivationBox.Checked;
 
     public SettingsForm(DesktopSettings settings, bool requireActivation = false)
     {
@@ -132,14 +132,14 @@ public sealed class SettingsForm : Form
         var activationStatus = Settings.HasDeviceToken()
             ? $"Activated device: {Settings.DeviceName} / POS {Settings.AuthPosId}"
             : "Activated device: none";
-        var activationStatusBox = new Label
+        var activationStatusLabel = new Label
         {
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft,
             ForeColor = Color.FromArgb(48, 55, 65),
             Text = activationStatus
         };
-        _clearSessionBox = new CheckBox
+        _clearActivationBox = new CheckBox
         {
             AutoSize = true,
             Margin = new Padding(0, 11, 0, 0),
@@ -151,8 +151,8 @@ public sealed class SettingsForm : Form
         AddRow(layout, 2, "Windows printer", _printerBox);
         AddRow(layout, 3, "Activation code", _activationCodeBox);
         AddRow(layout, 4, "Device name", _deviceNameBox);
-        AddRow(layout, 5, "Authorization", activationStatusBox);
-        AddRow(layout, 6, "", _clearSessionBox);
+        AddRow(layout, 5, "Authorization", activationStatusLabel);
+        AddRow(layout, 6, "", _clearActivationBox);
 
         var buttons = new FlowLayoutPanel
         {
@@ -273,7 +273,7 @@ public sealed class SettingsForm : Form
         // A new code is not stored here. Callers read it from ActivationCode after the dialog
         // closes with OK. Ticking the box with kiosk mode required means the user must also enter
         // a new code.
-        if (_requireActivation && (ClearSavedSession || !Settings.HasDeviceToken()) && string.IsNullOrWhiteSpace(ActivationCode))
+        if (_requireActivation && (ClearDeviceActivation || !Settings.HasDeviceToken()) && string.IsNullOrWhiteSpace(ActivationCode))
         {
             MessageBox.Show("Activation code is required before kiosk mode can start.", "QPos Desktop Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             _activationCodeBox.Focus();
@@ -282,7 +282,7 @@ public sealed class SettingsForm : Form
 
         // Clearing runs only after the check passes, so a refused save leaves the activation in
         // place for the next try.
-        if (ClearSavedSession)
+        if (ClearDeviceActivation)
         {
             Settings.ClearDeviceActivation();
         }
