@@ -315,7 +315,6 @@ public sealed class MainForm : Form
                ", tokenLength: " + _settings.AuthToken.Length +
                ", posId: " + JsString(_settings.AuthPosId) +
                ", deviceName: " + JsString(_settings.DeviceName) + " });" +
-               "" +
                BuildQuasarSessionSet("user", _settings.AuthToken) +
                BuildQuasarSessionSet("name", _settings.AuthName) +
                BuildQuasarSessionSet("role", _settings.AuthRole) +
