@@ -78,7 +78,6 @@ public sealed class DesktopDeviceService
 
         if (!response.IsSuccessStatusCode)
         {
-            _settings.ClearAuthSession();
             throw new InvalidOperationException(ReadErrorMessage(body));
         }
 
